@@ -1,0 +1,16 @@
+/*
+ * Declares an empty internal class that has only a parameterless constructor.
+ */
+using Ixravex.Cards;
+using UnboundLib.Cards;
+using UnityEngine;
+
+namespace SelbeLia.Cards
+{
+    internal class ShieldCard
+    {
+        public ShieldCard()
+        {
+        }
+    }
+}
