@@ -220,9 +220,9 @@ namespace IxraVex.MonoBehaviors
             bool onlyBlockEffects)
         {
             // Only a first block counts; dontSetCD, onlyBlockEffects or any trigger type other
-            // than None means no summon.
+            // than Default (a normal block) means no summon.
             if (!firstBlock || dontSetCD || onlyBlockEffects ||
-                triggerType != BlockTrigger.BlockTriggerType.None)
+                triggerType != BlockTrigger.BlockTriggerType.Default)
                 return;
             Player owner = __instance.GetComponent<Player>();
             // Only the owner's own client, in a room, summons.
