@@ -60,4 +60,12 @@ namespace BepInEx.Logging
     }
 }
 
-namespace BepInEx.Configuration { }
+
+namespace HarmonyLib
+{
+    /// <summary>The loader ships HarmonyX, whose Harmony instances can remove their own patches.</summary>
+    public static class HarmonyXExtensions
+    {
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}

@@ -195,9 +195,16 @@ public class Block : MonoBehaviour
     }
 }
 
+/// <summary>An effect a gun's bullets carry and leave where they hit.</summary>
+public class ObjectsToSpawn
+{
+    public GameObject effect;
+}
+
 public class Gun : MonoBehaviour
 {
     public Player player;
+    public ObjectsToSpawn[] objectsToSpawn = new ObjectsToSpawn[0];
     public int ammo, numberOfProjectiles = 1, bursts = 1;
     public float damage = 1f, reloadTimeAdd, attackSpeed = 1f, projectileSpeed = 1f, gravity = 1f, timeBetweenBullets = 0.1f, bodyDamage = 55f;
 
@@ -310,6 +317,8 @@ public class CardChoice : MonoBehaviour
 {
     public static CardChoice instance;
     public bool IsPicking;
+    /// <summary>The game's own cards.</summary>
+    public CardInfo[] cards = new CardInfo[0];
 }
 
 public class CardCategory
@@ -342,7 +351,7 @@ public class CardInfo : MonoBehaviour
     public bool allowMultiple = true;
     public CardInfo sourceCard;
     public GameObject cardArt;
-    public GameObject sprite;
+    public Sprite sprite;
 }
 
 /// <summary>Applies a picked card's template stats to the players who pick it.</summary>
@@ -439,3 +448,15 @@ public class PlayerAPI : MonoBehaviour
     public IEnumerable<BulletWrapper> GetAllBullets() => FindObjectsOfType<MoveTransform>()
         .Select(m => new BulletWrapper { projectileHit = m.GetComponent<ProjectileHit>(), velocity = m.velocity });
 }
+
+/// <summary>The label over a player that shows its name.</summary>
+public class PlayerName : MonoBehaviour { }
+
+/// <summary>The visual part of a shown card.</summary>
+public class CardVisuals : MonoBehaviour
+{
+    public bool firstValueToSet;
+}
+
+/// <summary>Shrinks a shown card away; the card preview switches it off.</summary>
+public class SetScaleToZero : MonoBehaviour { }

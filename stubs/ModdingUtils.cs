@@ -81,6 +81,8 @@ namespace ModdingUtils.Utils
                 gun.ammo += sign * template.ammo;
                 gun.numberOfProjectiles += sign * (template.numberOfProjectiles - 1);
                 gun.bursts += sign * (template.bursts - 1);
+                gun.objectsToSpawn = sign > 0 ? gun.objectsToSpawn.Concat(template.objectsToSpawn).ToArray()
+                    : gun.objectsToSpawn.Except(template.objectsToSpawn).ToArray();
             }
             var stats = card.GetComponent<CharacterStatModifiers>();
             if (stats != null)

@@ -63,6 +63,7 @@ namespace Photon.Pun
         public List<Component> ObservedComponents = new List<Component>();
         public object[] InstantiationData;
         public Photon.Realtime.Player Owner => PhotonNetwork.LocalPlayer;
+        public Photon.Realtime.Player Controller => PhotonNetwork.LocalPlayer;
 
         private void Awake()
         {
@@ -74,6 +75,9 @@ namespace Photon.Pun
         public static PhotonView Find(int viewID) => views.TryGetValue(viewID, out PhotonView v) && v != null ? v : null;
         public static PhotonView Get(Component component) => component.GetComponent<PhotonView>();
         public void RefreshRpcMonoBehaviourCache() { }
+
+        /// <summary>Only this client plays, so a call to a player runs here.</summary>
+        public void RPC(string methodName, Photon.Realtime.Player targetPlayer, params object[] parameters) => RPC(methodName, RpcTarget.All, parameters);
 
         /// <summary>Runs the [PunRPC] method on this client when the target includes it.</summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters)

@@ -88,7 +88,6 @@ namespace UnboundLib.Utils
     }
 }
 
-namespace UnboundLib.Utils.UI { }
 
 namespace UnboundLib.GameModes
 {

@@ -483,6 +483,13 @@ namespace UnityEngine
     {
         public Vector2 sizeDelta, anchoredPosition, pivot = new Vector2(.5f, .5f), anchorMin, anchorMax;
         public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
+        /// <summary>Bottom-left, top-left, top-right, bottom-right, in world space.</summary>
+        public void GetWorldCorners(Vector3[] corners)
+        {
+            Rect r = rect;
+            corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin)); corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
+            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax)); corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
+        }
     }
 
     public static class Time

@@ -15,7 +15,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using IxraVex.Cards;
 using IxraVex.UI;
@@ -23,7 +22,6 @@ using Photon.Pun;
 using UnboundLib;
 using UnboundLib.Cards;
 using UnboundLib.GameModes;
-using UnboundLib.Utils.UI;
 using UnityEngine;
 
 namespace IxraVex.MonoBehaviors
