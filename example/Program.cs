@@ -29,6 +29,7 @@ internal static class Program
         PlayerManager.instance.SpawnPlayer(0, new Vector2(-5f, 0f), 1);
         PlayerManager.instance.SpawnPlayer(1, new Vector2(5f, 0f), 2);
         GameModeManager.SetGameMode("Deathmatch");
+        ModdingUtils.AIMinion.AIMinionHandler.InstallHooks();
 
         var host = new GameObject("BepInEx_Manager");
         host.AddComponent<IxraVex.IxraVex>();

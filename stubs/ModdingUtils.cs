@@ -146,6 +146,24 @@ namespace ModdingUtils.AIMinion
 
         public static int GetNextMinionID() => nextMinionId++;
 
+        /// <summary>
+        /// What this mod's own start does, before the mods that depend on it: at each battle start
+        /// the enabled minions of playing owners take the field.
+        /// </summary>
+        public static void InstallHooks() => UnboundLib.GameModes.GameModeManager.AddHook(UnboundLib.GameModes.GameModeHooks.HookBattleStart, EnableMinions);
+
+        private static System.Collections.IEnumerator EnableMinions(UnboundLib.GameModes.IGameModeHandler _)
+        {
+            foreach (Player owner in PlayerManager.instance.players.ToArray())
+                foreach (Player minion in Extensions.CharacterDataExtension.GetAdditionalData(owner.data).minions)
+                    if (minion != null && Extensions.CharacterDataExtension.GetAdditionalData(minion.data).isEnabled)
+                    {
+                        minion.gameObject.SetActive(true);
+                        minion.data.isPlaying = true;
+                    }
+            yield break;
+        }
+
         /// <summary>Spawns a minion player on the owner's team, driven by the game's bot input.</summary>
         public static Player SpawnAI(int newID, int spawnerID, int teamID, int actorID, bool activeNow, AISkill skill = AISkill.None,
             AIAggression aggression = AIAggression.None, AI AItype = AI.None, SpawnLocation spawnLocation = SpawnLocation.Owner_Random, float? maxHP = null)

@@ -1,0 +1,151 @@
+// One test per job the mod offers, each through the plugin as its Start joined it.
+using System.Linq;
+using IxraVex.Cards;
+using IxraVex.MonoBehaviors;
+using UnboundLib.Utils;
+using UnityEngine;
+using Xunit;
+using static IxraVex.Tests.Game;
+
+namespace IxraVex.Tests
+{
+    public class ModTests
+    {
+        private static void Hit(Player target, float damage) =>
+            target.data.healthHandler.TakeDamage(Vector2.up * damage, target.transform.position, Color.white, null, null, true, false);
+
+        private static int Summons(Player owner) => Object.FindObjectsOfType<GhoulMinion>().Count(g => g.gameObject.activeInHierarchy && g.name == "IxraVex.Ghoul" &&
+            g.transform.position.y > owner.transform.position.y - 50f && g.transform.position.y < owner.transform.position.y + 50f);
+
+        [Fact]
+        public void StartRegistersEveryCard()
+        {
+            _ = Plugin;
+            string[] titles = { "SelbeLia", "Royal Guard", "Toad", "Frogs Risky Deal", "Clone", "Poison Dart Frog", "King's Blessing",
+                "Emperor's Blessing", "Imperial Guard", "Emperor's Treasure", "Hollow Regent", "Radiant Regent", "Lich", "Undying Flesh" };
+            var registered = CardManager.cards.Values.Select(c => c.cardInfo.cardName).ToList();
+            Assert.All(titles, title => Assert.Contains(title, registered));
+        }
+
+        [Fact]
+        public void StatCardChangesThePlayer()
+        {
+            Player player = NewPlayer();
+            Assert.True(Give(player, "Tank Toad"));
+            Assert.Equal(175f, player.data.maxHealth, 3);
+            Assert.Equal(0.85f, player.data.stats.movementSpeed, 3);
+        }
+
+        [Fact]
+        public void ClassCardsNeedTheirPrerequisitesAndComeOnce()
+        {
+            Player player = NewPlayer();
+            Assert.False(Give(player, "Hollow Regent"));
+            Assert.True(Give(player, "Dusk Acolyte"));
+            Assert.False(Give(player, "Dusk Acolyte"));
+            Assert.True(Give(player, "Leeching Hex"));
+            Assert.True(Give(player, "Withering Hex"));
+            Assert.True(Give(player, "Hollow Regent"));
+        }
+
+        [Fact]
+        public void BlessingRules()
+        {
+            Player player = NewPlayer();
+            Assert.True(Give(player, "King's Blessing"));
+            Assert.False(Give(player, "King's Blessing"));
+            // The Emperor's Blessing only comes from the treasury.
+            Assert.False(Give(player, "Emperor's Blessing"));
+        }
+
+        [Fact]
+        public void RoyalShieldAbsorbsBeforeHealthAndRefillsAtPointStart()
+        {
+            Player player = NewPlayer();
+            Assert.True(Give(player, "Emperor"));
+            Hit(player, 20f);
+            Assert.Equal(100f, player.data.health);
+            Hit(player, 20f);
+            Assert.Equal(80f, player.data.health);
+            Hook("PointStart");
+            Hit(player, 20f);
+            Assert.Equal(80f, player.data.health);
+        }
+
+        [Fact]
+        public void NormalBlockSummonsGhoulsUpToTheApprenticeLimit()
+        {
+            Player player = NewPlayer();
+            NewPlayer(1, 6f, player);
+            Assert.True(Give(player, "Necromancer Apprentice"));
+            for (int i = 0; i < 4; i++)
+            {
+                player.data.block.TryBlock();
+                Frames(60);
+            }
+            Assert.Equal(3, Summons(player));
+        }
+
+        [Fact]
+        public void DuskMarkBoostsTheNextShot()
+        {
+            Player attacker = NewPlayer();
+            Player target = NewPlayer(1, 5f, attacker);
+            target.data.maxHealth = target.data.health = 1000f;
+            Assert.True(Give(attacker, "Dusk Acolyte"));
+            attacker.data.weaponHandlerGun.Attack();
+            Frames(30);
+            Assert.Equal(945f, target.data.health, 2);
+            attacker.data.weaponHandlerGun.Attack();
+            Frames(30);
+            Assert.Equal(879f, target.data.health, 2);
+        }
+
+        [Fact]
+        public void FrogsRiskyDealDrawsUncommonCards()
+        {
+            Player player = NewPlayer();
+            Assert.True(Give(player, "Frogs Risky Deal"));
+            var drawn = player.data.currentCards.Skip(1).ToList();
+            Assert.Equal(3, drawn.Count);
+            Assert.All(drawn, card => Assert.Equal(CardInfo.Rarity.Uncommon, card.rarity));
+        }
+
+        [Fact]
+        public void TreasureOffersItsRewardsAndGivesThePick()
+        {
+            Player player = NewPlayer();
+            Assert.True(Give(player, "Emperor's Treasure"));
+            Assert.Equal(new[] { "Princess", "Prince", "Emperor's Blessing", "Imperial Guard" },
+                EmperorTreasure.Rewards(player).Select(c => c.cardName));
+            Hook("PickEnd");
+            StandInLoop.Gui(EventType.KeyDown, KeyCode.Home);
+            StandInLoop.Gui(EventType.KeyDown, KeyCode.Return);
+            Frames(5);
+            Assert.Equal("Princess", player.data.currentCards.Last().cardName);
+        }
+
+        [Fact]
+        public void ImperialGuardJoinsItsOwnerAndOnlyTakesRoyalGuard()
+        {
+            Player owner = NewPlayer();
+            Player guard = null;
+            Assert.True(Give(owner, "Imperial Guard"));
+            Hook("PointStart");
+            guard = PlayerManager.instance.players.Last();
+            Assert.True(ImperialGuardEffect.IsImperialGuard(guard));
+            Assert.False(Give(guard, "Toad"));
+            Hook("BattleStart");
+            Assert.Equal("Royal Guard", Assert.Single(guard.data.currentCards).cardName);
+        }
+
+        [Fact]
+        public void PlayerSizeHasAFloor()
+        {
+            Player player = NewPlayer();
+            player.data.stats.sizeMultiplier = 0.1f;
+            player.data.stats.ConfigureMassAndSize();
+            Assert.Equal(1.2f * 0.35f, player.transform.localScale.x, 3);
+        }
+    }
+}
