@@ -6,7 +6,9 @@
  *   give <player> <card>  grant a card by title, through the card framework's checks
  *   cards <player>        the cards and stats a player holds
  *   block <player>        a normal block
+ *   shoot <player>        fire the player's gun along its aim
  *   hook <name>           run a game-mode hook (GameStart, PickEnd, PointStart, BattleStart, ...)
+ *   key <key>             press a key for the draft reward picker (Home, LeftArrow, RightArrow, Return)
  *   frames <n>            advance n frames
  */
 using System;
@@ -61,8 +63,16 @@ internal static class Program
                     player.data.block.TryBlock();
                     StandInLoop.Frame();
                     break;
+                case "shoot":
+                    player.data.weaponHandlerGun.Attack();
+                    StandInLoop.Frame();
+                    break;
                 case "hook":
                     host.GetComponent<IxraVex.IxraVex>().StartCoroutine(GameModeManager.TriggerHook(words[1]));
+                    StandInLoop.Frame();
+                    break;
+                case "key":
+                    StandInLoop.Gui(EventType.KeyDown, Enum.Parse<KeyCode>(words[1]));
                     StandInLoop.Frame();
                     break;
                 case "frames":

@@ -251,7 +251,9 @@ public class MoveTransform : MonoBehaviour
         {
             ProjectileHit hit = GetComponent<ProjectileHit>();
             if (target == hit.ownPlayer || target.data.mainCol == null || !target.gameObject.activeInHierarchy) continue;
-            if (Physics2D.Linecast(from, to, ContactFilter(target), new RaycastHit2D[1]) == 0) continue;
+            var hits = new RaycastHit2D[16];
+            int count = Physics2D.Linecast(from, to, ContactFilter(target), hits);
+            if (!hits.Take(count).Any(h => h.collider == target.data.mainCol)) continue;
             bool wasBlocked = target.data.block != null && target.data.block.IsBlocking();
             if (wasBlocked) target.data.block.blocked(gameObject, velocity.normalized, to);
             hit.RPCA_DoHit(to, -velocity.normalized, velocity, target.data.view.ViewID, -1, wasBlocked);

@@ -78,10 +78,11 @@ namespace IxraVex.Tests
             Player player = NewPlayer();
             NewPlayer(1, 6f, player);
             Assert.True(Give(player, "Necromancer Apprentice"));
+            player.data.block.cooldown = 0f;
             for (int i = 0; i < 4; i++)
             {
                 player.data.block.TryBlock();
-                Frames(60);
+                Frames(10);
             }
             Assert.Equal(3, Summons(player));
         }
