@@ -103,6 +103,36 @@ namespace IxraVex.Tests
         }
 
         [Fact]
+        public void BlockingAShotChargesTheDawnGuardsNextBullet()
+        {
+            Player guard = NewPlayer();
+            Player enemy = NewPlayer(1, 5f, guard);
+            enemy.data.maxHealth = enemy.data.health = 1000f;
+            enemy.data.aimDirection = Vector3.left;
+            Assert.True(Give(guard, "Dawn Guard"));
+            guard.data.block.TryBlock();
+            enemy.data.weaponHandlerGun.Attack();
+            Frames(30);
+            Assert.Equal(100f, guard.data.health);
+            guard.data.weaponHandlerGun.Attack();
+            Frames(30);
+            Assert.Equal(934f, enemy.data.health, 2);
+        }
+
+        [Fact]
+        public void CloneCopiesTheChosenCard()
+        {
+            Player player = NewPlayer();
+            Assert.True(Give(player, "Toad"));
+            Assert.True(Give(player, "Clone"));
+            Hook("PickEnd");
+            StandInLoop.Gui(EventType.KeyDown, KeyCode.End);
+            StandInLoop.Gui(EventType.KeyDown, KeyCode.Return);
+            Frames(5);
+            Assert.Equal(2, player.data.currentCards.Count(card => card.cardName == "Toad"));
+        }
+
+        [Fact]
         public void FrogsRiskyDealDrawsUncommonCards()
         {
             Player player = NewPlayer();
