@@ -69,7 +69,7 @@ internal static class Program
                     break;
                 case "hook":
                     host.GetComponent<IxraVex.IxraVex>().StartCoroutine(GameModeManager.TriggerHook(words[1]));
-                    StandInLoop.Frame();
+                    for (int i = 0; i < 5; i++) StandInLoop.Frame();
                     break;
                 case "key":
                     StandInLoop.Gui(EventType.KeyDown, Enum.Parse<KeyCode>(words[1]));
