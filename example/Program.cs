@@ -18,9 +18,10 @@ using UnboundLib.GameModes;
 using UnboundLib.Utils;
 using UnityEngine;
 
-internal static class Program
+public static class Program
 {
-    private static void Main()
+    /// <summary>The loader's and the game's start: the managers, the game's Toxic Cloud card, ModdingUtils' hooks, then the plug-in and its Start.</summary>
+    public static IxraVex.IxraVex StartGame()
     {
         PlayerManager.instance = new GameObject("PlayerManager").AddComponent<PlayerManager>();
         CardChoice.instance = new GameObject("CardChoice").AddComponent<CardChoice>();
@@ -28,14 +29,18 @@ internal static class Program
         toxicCloud.AddComponent<CardInfo>().cardName = "Toxic Cloud";
         toxicCloud.AddComponent<Gun>().objectsToSpawn = new[] { new ObjectsToSpawn { effect = new GameObject("ToxicCloudEffect") } };
         CardChoice.instance.cards = new[] { toxicCloud.GetComponent<CardInfo>() };
-        PlayerManager.instance.SpawnPlayer(0, new Vector2(-5f, 0f), 1);
-        PlayerManager.instance.SpawnPlayer(1, new Vector2(5f, 0f), 2);
         GameModeManager.SetGameMode("Deathmatch");
         ModdingUtils.AIMinion.AIMinionHandler.InstallHooks();
-
-        var host = new GameObject("BepInEx_Manager");
-        host.AddComponent<IxraVex.IxraVex>();
+        var plugin = new GameObject("BepInEx_Manager").AddComponent<IxraVex.IxraVex>();
         StandInLoop.Frame();
+        return plugin;
+    }
+
+    private static void Main()
+    {
+        IxraVex.IxraVex plugin = StartGame();
+        PlayerManager.instance.SpawnPlayer(0, new Vector2(-5f, 0f), 1);
+        PlayerManager.instance.SpawnPlayer(1, new Vector2(5f, 0f), 2);
 
         string line;
         while ((line = Console.ReadLine()) != null)
@@ -68,7 +73,7 @@ internal static class Program
                     StandInLoop.Frame();
                     break;
                 case "hook":
-                    host.GetComponent<IxraVex.IxraVex>().StartCoroutine(GameModeManager.TriggerHook(words[1]));
+                    plugin.StartCoroutine(GameModeManager.TriggerHook(words[1]));
                     for (int i = 0; i < 5; i++) StandInLoop.Frame();
                     break;
                 case "key":

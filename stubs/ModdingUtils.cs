@@ -102,9 +102,10 @@ namespace ModdingUtils.Utils
             }
             var custom = card.GetComponent<CustomCard>();
             if (custom == null) return;
-            var components = (player.GetComponent<GunAmmo>(), player.GetComponent<Gravity>());
-            if (sign > 0) custom.OnAddCard(player, gun, components.Item1, data, data.healthHandler, components.Item2, data.block, data.stats);
-            else custom.OnRemoveCard(player, gun, components.Item1, data, data.healthHandler, components.Item2, data.block, data.stats);
+            GunAmmo ammo = player.GetComponent<GunAmmo>();
+            Gravity gravity = player.GetComponent<Gravity>();
+            if (sign > 0) custom.OnAddCard(player, gun, ammo, data, data.healthHandler, gravity, data.block, data.stats);
+            else custom.OnRemoveCard(player, gun, ammo, data, data.healthHandler, gravity, data.block, data.stats);
         }
     }
 

@@ -1,4 +1,4 @@
-// Starts the mod once for all tests, as the loader and the game do, and gives each test new players.
+// Starts the mod once for all tests through the example host's start, and gives each test new players.
 using System.Linq;
 using UnboundLib.GameModes;
 using UnboundLib.Utils;
@@ -15,16 +15,7 @@ namespace IxraVex.Tests
 
         static Game()
         {
-            PlayerManager.instance = new GameObject("PlayerManager").AddComponent<PlayerManager>();
-            CardChoice.instance = new GameObject("CardChoice").AddComponent<CardChoice>();
-            var toxicCloud = new GameObject("Toxic Cloud");
-            toxicCloud.AddComponent<CardInfo>().cardName = "Toxic Cloud";
-            toxicCloud.AddComponent<Gun>().objectsToSpawn = new[] { new ObjectsToSpawn { effect = new GameObject("ToxicCloudEffect") } };
-            CardChoice.instance.cards = new[] { toxicCloud.GetComponent<CardInfo>() };
-            GameModeManager.SetGameMode("Deathmatch");
-            ModdingUtils.AIMinion.AIMinionHandler.InstallHooks();
-            Plugin = new GameObject("BepInEx_Manager").AddComponent<global::IxraVex.IxraVex>();
-            StandInLoop.Frame();
+            Plugin = Program.StartGame();
         }
 
         /// <summary>A player far from the others, or x units beside one.</summary>
