@@ -207,8 +207,19 @@ public class Gun : MonoBehaviour
     public ObjectsToSpawn[] objectsToSpawn = new ObjectsToSpawn[0];
     public int ammo, numberOfProjectiles = 1, bursts = 1;
     public float damage = 1f, reloadTimeAdd, attackSpeed = 1f, projectileSpeed = 1f, gravity = 1f, timeBetweenBullets = 0.1f, bodyDamage = 55f;
+    /// <summary>Seconds between two attacks at an attack speed of 1.</summary>
+    public const float AttackInterval = 0.3f;
+    private float readyAt;
 
-    public void Attack() => StartCoroutine(FireBurst());
+    /// <summary>True once the attack-speed interval since the last attack has passed.</summary>
+    public bool IsReady() => Time.time >= readyAt;
+
+    public void Attack()
+    {
+        if (!IsReady()) return;
+        readyAt = Time.time + AttackInterval * attackSpeed;
+        StartCoroutine(FireBurst());
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator FireBurst()
@@ -443,7 +454,7 @@ public class PlayerAPI : MonoBehaviour
     public void SetAimDirection(Vector2 direction) => data.aimDirection = direction;
     public void Move(Vector2 direction) => data.playerVel.velocity = new Vector2(direction.x * 10f * data.stats.movementSpeed, data.playerVel.velocity.y);
     public void Jump() => data.playerVel.velocity += Vector2.up * 10f;
-    public bool CanShoot() => !data.dead;
+    public bool CanShoot() => !data.dead && data.weaponHandlerGun.IsReady();
     public void Attack() => data.weaponHandlerGun.Attack();
     public bool CanBlock() => !data.block.IsOnCD();
     public void Block() => data.block.TryBlock();

@@ -170,11 +170,14 @@ namespace ModdingUtils.AIMinion
             AIAggression aggression = AIAggression.None, AI AItype = AI.None, SpawnLocation spawnLocation = SpawnLocation.Owner_Random, float? maxHP = null)
         {
             Player spawner = PlayerManager.instance.GetPlayerWithID(spawnerID);
-            Vector2 at = spawner != null ? (Vector2)spawner.transform.position : Vector2.zero;
+            // Center is the middle of the map, which the stand-in's map has at the origin; the
+            // other locations put the minion on its spawner.
+            Vector2 at = spawner != null && spawnLocation != SpawnLocation.Center ? (Vector2)spawner.transform.position : Vector2.zero;
             Player minion = PlayerManager.instance.SpawnPlayer(teamID, at, actorID);
             minion.playerID = newID;
-            minion.gameObject.AddComponent<PlayerAIPhilip>();
-            new GameObject("AI").AddComponent<PlayerAPI>().transform.SetParent(minion.transform, false);
+            // As on the game's player prefab: the input surface on the player, the bot brain on a child.
+            minion.gameObject.AddComponent<PlayerAPI>();
+            new GameObject("AI").AddComponent<PlayerAIPhilip>().transform.SetParent(minion.transform, false);
             if (maxHP != null) minion.data.maxHealth = minion.data.health = maxHP.Value;
             var data = Extensions.CharacterDataExtension.GetAdditionalData(minion.data);
             data.isAIMinion = true;

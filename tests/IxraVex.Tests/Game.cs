@@ -18,9 +18,9 @@ namespace IxraVex.Tests
             Plugin = Program.StartGame();
         }
 
-        /// <summary>A player far from the others, or x units beside one.</summary>
+        /// <summary>A player far from the others and from the map's centre, or x units beside one.</summary>
         internal static Player NewPlayer(int team = 0, float x = 0f, Player beside = null) => PlayerManager.instance.SpawnPlayer(team,
-            beside != null ? (Vector2)beside.transform.position + new Vector2(x, 0f) : new Vector2(0f, -200f * PlayerManager.instance.players.Count));
+            beside != null ? (Vector2)beside.transform.position + new Vector2(x, 0f) : new Vector2(0f, -200f * (PlayerManager.instance.players.Count + 1)));
 
         internal static CardInfo Card(string title) => CardManager.cards.Values.Select(c => c.cardInfo).First(c => c.cardName == title);
 

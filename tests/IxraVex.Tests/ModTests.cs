@@ -166,8 +166,14 @@ namespace IxraVex.Tests
             guard = PlayerManager.instance.players.Last();
             Assert.True(ImperialGuardEffect.IsImperialGuard(guard));
             Assert.False(Give(guard, "Toad"));
+            Player enemy = NewPlayer(1, 5f, guard);
+            enemy.data.maxHealth = enemy.data.health = 1000f;
             Hook("BattleStart");
             Assert.Equal("Royal Guard", Assert.Single(guard.data.currentCards).cardName);
+            // The guard fights from the map's centre: two shots in about half a second, none at its owner.
+            Frames(30);
+            Assert.Equal(890f, enemy.data.health, 2);
+            Assert.Equal(100f, owner.data.health);
         }
 
         [Fact]
