@@ -7,6 +7,7 @@
  *   cards <player>        the cards and stats a player holds
  *   block <player>        a normal block
  *   shoot <player>        fire the player's gun along its aim
+ *   aim <player> <x> <y>  set the player's aim direction, as the game's input does
  *   hook <name>           run a game-mode hook (GameStart, PickEnd, PointStart, BattleStart, ...)
  *   key <key>             press a key for the draft reward picker (Home, LeftArrow, RightArrow, Return)
  *   frames <n>            advance n frames
@@ -71,6 +72,10 @@ public static class Program
                 case "shoot":
                     player.data.weaponHandlerGun.Attack();
                     StandInLoop.Frame();
+                    break;
+                case "aim":
+                    float[] xy = words[2].Split(' ').Select(float.Parse).ToArray();
+                    player.data.aimDirection = new Vector2(xy[0], xy[1]).normalized;
                     break;
                 case "hook":
                     plugin.StartCoroutine(GameModeManager.TriggerHook(words[1]));

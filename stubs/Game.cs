@@ -247,7 +247,11 @@ public class Gun : MonoBehaviour
     public void BulletInit(GameObject bullet, int usedNumberOfProjectiles, float damageM, float randomSeed, bool useAmmo = true) { }
 }
 
-/// <summary>Flies a bullet in a straight line and hands what it meets to its ProjectileHit.</summary>
+/// <summary>
+/// Flies a bullet in a straight line and meets what it crosses, nearest first: a surface may let it
+/// pass or stop it, and a networked damagable (a player, a summon, a shield) takes the hit through
+/// its ProjectileHit.
+/// </summary>
 public class MoveTransform : MonoBehaviour
 {
     public Vector2 velocity;
@@ -258,23 +262,28 @@ public class MoveTransform : MonoBehaviour
         Vector2 to = from + velocity * TimeHandler.deltaTime;
         transform.position = to;
         lifetime -= TimeHandler.deltaTime;
-        foreach (Player target in PlayerManager.instance.players.ToArray())
+        ProjectileHit hit = GetComponent<ProjectileHit>();
+        var hits = new RaycastHit2D[16];
+        int count = Physics2D.Linecast(from, to, new ContactFilter2D { useTriggers = true }, hits);
+        foreach (RaycastHit2D crossed in hits.Take(count))
         {
-            ProjectileHit hit = GetComponent<ProjectileHit>();
-            if (target == hit.ownPlayer || target.data.mainCol == null || !target.gameObject.activeInHierarchy) continue;
-            var hits = new RaycastHit2D[16];
-            int count = Physics2D.Linecast(from, to, ContactFilter(target), hits);
-            if (!hits.Take(count).Any(h => h.collider == target.data.mainCol)) continue;
-            bool wasBlocked = target.data.block != null && target.data.block.IsBlocking();
-            if (wasBlocked) target.data.block.blocked(gameObject, velocity.normalized, to);
-            hit.RPCA_DoHit(to, -velocity.normalized, velocity, target.data.view.ViewID, -1, wasBlocked);
+            GameObject target = crossed.collider.gameObject;
+            if (hit.ownPlayer != null && target == hit.ownPlayer.gameObject) continue;
+            var surface = target.GetComponent<ProjectileHitSurface>();
+            var info = new HitInfo { point = crossed.point, normal = crossed.normal, collider = crossed.collider, transform = crossed.transform };
+            if (surface != null && surface.HitSurface(info, gameObject) == HasToStop.DoesNotHaveToStop) continue;
+            PhotonView view = target.GetComponent<PhotonView>();
+            bool damagable = view != null && target.GetComponent<Damagable>() != null;
+            if (surface == null && !damagable) continue;
+            Block block = target.GetComponent<Block>();
+            bool wasBlocked = block != null && block.IsBlocking();
+            if (wasBlocked) block.blocked(gameObject, velocity.normalized, crossed.point);
+            if (damagable) hit.RPCA_DoHit(crossed.point, -velocity.normalized, velocity, view.ViewID, -1, wasBlocked);
             Destroy(gameObject);
             return;
         }
         if (lifetime <= 0f) Destroy(gameObject);
     }
-    private static ContactFilter2D ContactFilter(Player target) =>
-        new ContactFilter2D { useTriggers = true, useLayerMask = true, layerMask = 1 << target.data.mainCol.gameObject.layer };
 }
 
 public class ProjectileHit : MonoBehaviour

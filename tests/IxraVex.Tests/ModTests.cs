@@ -73,10 +73,27 @@ namespace IxraVex.Tests
         }
 
         [Fact]
+        public void RoyalGuardShieldStopsTheFirstEnemyShotInFront()
+        {
+            Player holder = NewPlayer(1);
+            Player enemy = NewPlayer(0, -5f, holder);
+            Assert.True(Give(holder, "Royal Guard"));
+            holder.data.aimDirection = Vector3.left;
+            holder.data.block.TryBlock();
+            Frames(30);
+            enemy.data.weaponHandlerGun.Attack();
+            Frames(30);
+            Assert.Equal(100f, holder.data.health);
+            enemy.data.weaponHandlerGun.Attack();
+            Frames(30);
+            Assert.Equal(45f, holder.data.health);
+        }
+
+        [Fact]
         public void NormalBlockSummonsGhoulsUpToTheApprenticeLimit()
         {
             Player player = NewPlayer();
-            NewPlayer(1, 6f, player);
+            Player enemy = NewPlayer(1, 6f, player);
             Assert.True(Give(player, "Necromancer Apprentice"));
             player.data.block.cooldown = 0f;
             for (int i = 0; i < 4; i++)
@@ -85,6 +102,12 @@ namespace IxraVex.Tests
                 Frames(10);
             }
             Assert.Equal(3, Summons(player));
+            // An enemy's shot (55) kills a ghoul (50 health).
+            Vector3 ghoul = Object.FindObjectsOfType<GhoulMinion>().OrderBy(g => Vector3.Distance(g.transform.position, enemy.transform.position)).First().transform.position;
+            enemy.data.aimDirection = (ghoul - enemy.transform.position).normalized;
+            enemy.data.weaponHandlerGun.Attack();
+            Frames(30);
+            Assert.Equal(2, Summons(player));
         }
 
         [Fact]
