@@ -168,12 +168,14 @@ namespace IxraVex.Cards
         private static void FilterNetworkPick(ApplyCardStats __instance, ref int[] actorIDs)
         {
             CardInfo card = GetCard(__instance);
-            if (!IsRestricted(card))
+            // As in the local filter, a guard among the recipients forces filtering.
+            bool guard = actorIDs.Select(actorId => getPlayerWithActorId(PlayerManager.instance, actorId))
+                .Any(player => player != null && ImperialGuardEffect.IsImperialGuard(player));
+            if (!IsRestricted(card) && !guard)
             {
                 return;
             }
-            // Only restricted cards are filtered here. An actor ID that finds no player is judged
-            // as a null player.
+            // An actor ID that finds no player is judged as a null player.
             actorIDs = actorIDs.Distinct()
                 .Where(actorId => CanReceive(getPlayerWithActorId(PlayerManager.instance, actorId), card)).ToArray();
         }

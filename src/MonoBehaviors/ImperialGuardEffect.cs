@@ -149,6 +149,11 @@ namespace IxraVex.MonoBehaviors
         private void Recruit()
         {
             ResolveGuard();
+            // A guard disbanded at an earlier point start comes back into play.
+            if (guard != null && !PlayerManager.instance.players.Contains(guard))
+            {
+                guard.gameObject.SetActive(true); guard.data.isPlaying = true; PlayerManager.instance.players.Add(guard);
+            }
             // Forget a guard view that no longer exists.
             if (guard == null && guardViewId != 0 && PhotonView.Find(guardViewId) == null && OwnsView)
                 guardViewId = 0;
@@ -230,7 +235,8 @@ namespace IxraVex.MonoBehaviors
 
         /// <summary>
         /// Deactivates the guard and removes it from the player list. The guard and guardViewId
-        /// fields are kept, so Recruit spawns no new guard while guard is set.
+        /// fields are kept, so Recruit spawns no new guard while guard is set and brings this one
+        /// back instead.
         /// </summary>
         internal void Disband()
         {

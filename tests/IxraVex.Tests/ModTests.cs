@@ -197,6 +197,16 @@ namespace IxraVex.Tests
             Frames(30);
             Assert.Equal(890f, enemy.data.health, 2);
             Assert.Equal(100f, owner.data.health);
+            // Losing the card disbands the guard; holding it again brings the same guard back to fight.
+            ModdingUtils.Utils.Cards.instance.RemoveCardFromPlayer(owner, 0);
+            Hook("PointStart");
+            Assert.DoesNotContain(guard, PlayerManager.instance.players);
+            Assert.True(Give(owner, "Imperial Guard"));
+            Hook("PointStart");
+            Hook("BattleStart");
+            Assert.Contains(guard, PlayerManager.instance.players);
+            Frames(30);
+            Assert.True(enemy.data.health < 890f);
         }
 
         [Fact]
