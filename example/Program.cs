@@ -63,7 +63,7 @@ public static class Program
                 case "cards":
                     CharacterData data = player.data;
                     Console.WriteLine($"Player {player.playerID}: {string.Join(", ", data.currentCards.Select(c => c.cardName))}");
-                    Console.WriteLine($"  health {data.health}/{data.maxHealth}, damage x{data.weaponHandlerGun.damage}, ammo +{data.weaponHandlerGun.ammo}, speed x{data.stats.movementSpeed}");
+                    Console.WriteLine($"  health {data.health}/{data.maxHealth}, damage x{data.weaponHandlerGun.damage}, ammo +{data.weaponHandlerGun.ammo}, reload x{data.weaponHandlerGun.reloadTime}, speed x{data.stats.movementSpeed}");
                     break;
                 case "block":
                     player.data.block.TryBlock();

@@ -206,7 +206,7 @@ public class Gun : MonoBehaviour
     public Player player;
     public ObjectsToSpawn[] objectsToSpawn = new ObjectsToSpawn[0];
     public int ammo, numberOfProjectiles = 1, bursts = 1;
-    public float damage = 1f, reloadTimeAdd, attackSpeed = 1f, projectileSpeed = 1f, gravity = 1f, timeBetweenBullets = 0.1f, bodyDamage = 55f;
+    public float damage = 1f, reloadTime = 1f, reloadTimeAdd, attackSpeed = 1f, projectileSpeed = 1f, gravity = 1f, timeBetweenBullets = 0.1f, bodyDamage = 55f;
     /// <summary>Seconds between two attacks at an attack speed of 1.</summary>
     public const float AttackInterval = 0.3f;
     private float readyAt;

@@ -77,6 +77,7 @@ namespace ModdingUtils.Utils
                 gun.damage *= scale(template.damage);
                 gun.attackSpeed *= scale(template.attackSpeed);
                 gun.projectileSpeed *= scale(template.projectileSpeed);
+                gun.reloadTime *= scale(template.reloadTime);
                 gun.reloadTimeAdd += sign * template.reloadTimeAdd;
                 gun.ammo += sign * template.ammo;
                 gun.numberOfProjectiles += sign * (template.numberOfProjectiles - 1);

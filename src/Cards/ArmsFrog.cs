@@ -17,12 +17,12 @@ namespace IxraVex.Cards
             statModifiers.movementSpeed = 1.35f;
             // Ammo is raised by adding to the template's current value, while the other fields
             // here are set outright.
-            gun.ammo = gun.ammo + 2;
+            gun.ammo = gun.ammo + 4;
             statModifiers.health = 1.25f;
             // The card text presents this 0.6 as +40% attack speed.
             gun.attackSpeed = 0.6f;
             gun.damage = 1.25f;
-            gun.reloadTimeAdd = 1.3f;
+            gun.reloadTime = 1.3f;
             gun.projectileSpeed = 1.35f;
             // Zero bullet gravity appears on the card as Bullet Gravity 0, listed as a positive
             // line.

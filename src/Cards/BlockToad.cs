@@ -20,7 +20,7 @@ namespace IxraVex.Cards
             // Set outright to 1, shown as Block +1.
             block.additionalBlocks = 1;
             // The card text presents 1.05 as a 5% longer reload.
-            gun.reloadTimeAdd = 1.05f;
+            gun.reloadTime = 1.05f;
         }
 
         /// <summary>

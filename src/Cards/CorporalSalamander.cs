@@ -18,7 +18,7 @@ namespace IxraVex.Cards
             statModifiers.movementSpeed = 1.35f;
             // Ammo is raised by adding to the template value, while the other fields are set
             // outright.
-            gun.ammo = gun.ammo + 2;
+            gun.ammo = gun.ammo + 4;
             // 0.75 keeps three quarters of health, which the card lists as its only negative line,
             // -25%.
             statModifiers.health = 0.75f;

@@ -34,6 +34,12 @@ namespace IxraVex.Tests
             Assert.True(Give(player, "Tank Toad"));
             Assert.Equal(175f, player.data.maxHealth, 3);
             Assert.Equal(0.85f, player.data.stats.movementSpeed, 3);
+            // Each shows Ammo +4, and the reload lines are percentages of the reload time.
+            Gun gun = player.data.weaponHandlerGun;
+            Assert.True(Give(player, "Corporal Salamander") && Give(player, "Arms Frog") && Give(player, "BlockToad"));
+            Assert.Equal(8, gun.ammo);
+            Assert.Equal(1.3f * 1.05f, gun.reloadTime, 3);
+            Assert.Equal(0f, gun.reloadTimeAdd);
         }
 
         [Fact]
