@@ -292,3 +292,9 @@ namespace UnityEngine.Events
         public void Invoke(T value) => listeners?.Invoke(value);
     }
 }
+
+// Unity's UI package: the mod's files import its namespace but use none of its types.
+namespace UnityEngine.UI
+{
+    public class Graphic : MonoBehaviour { }
+}

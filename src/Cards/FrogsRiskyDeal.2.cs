@@ -46,12 +46,8 @@ namespace Ixravex.Cards
 					break;
 				}
 				ModdingUtils.Utils.Cards.instance.AddCardToPlayer(player, card);
-				// Only the second and third granted cards are queued with ShowAtEndOfPhase; the
-				// first is added without that call.
-				if (c > 0)
-				{
-					CardBarUtils.instance.ShowAtEndOfPhase(player, card);
-				}
+				// Each granted card is queued with ShowAtEndOfPhase.
+				CardBarUtils.instance.ShowAtEndOfPhase(player, card);
 			}
 		}
         public override void OnRemoveCard()

@@ -36,10 +36,8 @@ namespace Ixravex.Cards
                 if (card == null)
                     break;
                 ModdingUtils.Utils.Cards.instance.AddCardToPlayer(player, card, false, "", 0f, 0f, true);
-                // Only the second and third granted cards are queued for display at the end of the
-                // phase; the first is added without this call.
-                if (index > 0)
-                    ModdingUtils.Utils.CardBarUtils.instance.ShowAtEndOfPhase(player, card);
+                // Each granted card is queued for display at the end of the phase.
+                ModdingUtils.Utils.CardBarUtils.instance.ShowAtEndOfPhase(player, card);
             }
         }
 

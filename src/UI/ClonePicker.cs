@@ -243,9 +243,11 @@ internal sealed class ClonePicker : IDisposable
     /// If the selection is on the visible page, steps by one through the whole list, clamped at its
     /// ends, and the page follows; otherwise Right jumps to the page's first card and Left to its
     /// last. With 13 options and card 5 selected on page 0, Right selects 6 and moves to page 1.
+    /// With no options there is nothing to select.
     /// </summary>
     private void MoveSelection(int direction)
     {
+        if (options.Length == 0) return;
         int first = page * CardsPerPage;
         int last = Mathf.Min(first + CardsPerPage, options.Length) - 1;
         selected = selected >= first && selected <= last

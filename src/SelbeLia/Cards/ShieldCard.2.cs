@@ -1,5 +1,5 @@
 /*
- * Declares an empty ShieldCard class that has no members or behavior.
+ * Declares the other part of the empty ShieldCard class; it adds no members or behavior.
  */
 using IxraVex.Cards;
 using IxraVex.MonoBehaviors;
@@ -12,7 +12,7 @@ using UnboundLib.Cards;
 
 namespace SelbeLia.Cards
 {
-    class ShieldCard
+    partial class ShieldCard
     {
     }
 }

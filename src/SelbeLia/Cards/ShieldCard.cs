@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace SelbeLia.Cards
 {
-    internal class ShieldCard
+    internal partial class ShieldCard
     {
         public ShieldCard()
         {
