@@ -602,8 +602,8 @@ namespace IxraVex.MonoBehaviors
             // Passed to Sprite.Create as the pixels-per-unit value, so the sprite fits within
             // maxWidth by maxHeight units. A crop 400 pixels wide with maxWidth 2 gives 200, which
             // makes the sprite 2 units wide.
-            float unitsPerPixel = Mathf.Max(crop.width / maxWidth, crop.height / maxHeight);
-            return Sprite.Create(texture, crop, new Vector2(.5f, .5f), unitsPerPixel);
+            float pixelsPerUnit = Mathf.Max(crop.width / maxWidth, crop.height / maxHeight);
+            return Sprite.Create(texture, crop, new Vector2(.5f, .5f), pixelsPerUnit);
         }
     }
 }

@@ -274,8 +274,8 @@ namespace IxraVex.MonoBehaviors
             Bounds targetBounds = target.data.mainCol.bounds;
             // Reach is measured to the nearest point on the target's collider bounds, not its
             // center, and an attack also needs a clear terrain line to that point.
-            Vector2 body = targetBounds.ClosestPoint(position);
-            if (Vector2.Distance(position, body) > SwipeRange || !GhoulTerrain.CanSee(position, body))
+            Vector2 contact = targetBounds.ClosestPoint(position);
+            if (Vector2.Distance(position, contact) > SwipeRange || !GhoulTerrain.CanSee(position, contact))
             {
                 MoveToward(targetBounds, SwipeRange);
                 return;
@@ -287,7 +287,7 @@ namespace IxraVex.MonoBehaviors
                 Vector2 direction = CourtMatch.Direction(position, target.transform.position);
                 // Damage is a vector along the direction to the target, scaled by damage, applied
                 // at the contact point with the caster as the source.
-                target.data.healthHandler.CallTakeDamage(direction * damage, body, null, caster, true);
+                target.data.healthHandler.CallTakeDamage(direction * damage, contact, null, caster, true);
             }
         }
         /// <summary>
@@ -538,17 +538,17 @@ namespace IxraVex.MonoBehaviors
         /// </summary>
         internal static bool TryApproach(Vector2 position, Bounds target, float range, out Vector2 approach)
         {
-            Vector2 body = target.ClosestPoint(position);
+            Vector2 contact = target.ClosestPoint(position);
             // Aims for 85% of range so the stop point lies inside reach. With range 1 and the
             // target edge 3 away, the approach point is 2.15 along the line, 0.85 short of the
             // edge. If the ghoul is already that close, its own position is the approach.
             float ranged = range * 0.85f;
-            Vector2 toTarget = body - position;
+            Vector2 toTarget = contact - position;
             float current = toTarget.magnitude;
-            approach = current > ranged ? body - toTarget * (ranged / current) : position;
+            approach = current > ranged ? contact - toTarget * (ranged / current) : position;
             // The spot is valid only if the body can sweep there and has a clear line from there
             // to the target point.
-            return GhoulTerrain.CanTravel(position, approach) && GhoulTerrain.CanSee(approach, body);
+            return GhoulTerrain.CanTravel(position, approach) && GhoulTerrain.CanSee(approach, contact);
         }
     }
     /// <summary>

@@ -102,9 +102,9 @@ namespace IxraVex.MonoBehaviors
 
             var other = api.GetOtherPlayer();
             bool fighting = CourtMatch.IsEnemy(guard, other);
-            // When fighting, protectedPlayer holds the enemy to chase. Otherwise it holds the
+            // When fighting, chasedPlayer holds the enemy to chase. Otherwise it holds the
             // minion's spawner, the player being covered.
-            var protectedPlayer = fighting ? other :
+            var chasedPlayer = fighting ? other :
                 ModdingUtils.AIMinion.Extensions.CharacterDataExtension.GetAdditionalData(data).spawner;
 
             var body = data.mainCol.bounds;
@@ -120,14 +120,14 @@ namespace IxraVex.MonoBehaviors
             // give a margin of 1.25.
             BlockIncoming(position, Mathf.Max(body.extents.x, body.extents.y) + 0.45f);
 
-            if (!CourtMatch.IsPlaying(protectedPlayer) || protectedPlayer.data.mainCol == null)
+            if (!CourtMatch.IsPlaying(chasedPlayer) || chasedPlayer.data.mainCol == null)
             {
                 scannedRoute?.Pause();
                 api.Move(Vector2.zero);
                 return;
             }
 
-            var target = protectedPlayer.data.mainCol.bounds;
+            var target = chasedPlayer.data.mainCol.bounds;
             var offset = (Vector2)target.center - position;
             bool visible = CourtMatch.HasLineOfSight(position, target.center);
             float range = fighting ? FiringRange : FollowDistance;
@@ -147,9 +147,9 @@ namespace IxraVex.MonoBehaviors
 
             // A new chase starts the stall timer from here and cancels any detour or jump series
             // left from the previous target.
-            if (protectedPlayer != previousTarget)
+            if (chasedPlayer != previousTarget)
             {
-                previousTarget = protectedPlayer;
+                previousTarget = chasedPlayer;
                 progressPosition = position;
                 progressAt = Time.time;
                 detourUntil = 0f;
@@ -252,10 +252,10 @@ namespace IxraVex.MonoBehaviors
 
             // A jump needs a reason, no unsafe gap ahead and JumpInterval elapsed since the last
             // jump.
-            bool fall = wantsJump && (!cliff || safeLanding || drop) && Time.time >= nextJump;
+            bool jump = wantsJump && (!cliff || safeLanding || drop) && Time.time >= nextJump;
             // Do not walk off a ledge unless dropping down or jumping across.
-            api.Move(Vector2.right * (cliff && !drop && !fall ? 0f : walk));
-            if (fall)
+            api.Move(Vector2.right * (cliff && !drop && !jump ? 0f : walk));
+            if (jump)
             {
                 api.Jump();
                 // Only the first jump of a series records its origin, so retries are measured

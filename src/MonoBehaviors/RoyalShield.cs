@@ -346,11 +346,11 @@ namespace IxraVex.MonoBehaviors
             var type = typeof(HealthHandler);
             // Prefers the overload that takes an extra DamageSource argument when that nested type
             // exists, falls back to the shorter signature, and throws if neither is found.
-            var enabledType = AccessTools.Inner(type, "DamageSource");
-            var enabledOverload = enabledType == null
+            var damageSourceType = AccessTools.Inner(type, "DamageSource");
+            var damageSourceOverload = damageSourceType == null
                 ? null
-                : AccessTools.DeclaredMethod(type, name, parameters.Append(enabledType).ToArray());
-            return enabledOverload
+                : AccessTools.DeclaredMethod(type, name, parameters.Append(damageSourceType).ToArray());
+            return damageSourceOverload
                    ?? AccessTools.DeclaredMethod(type, name, parameters)
                    ?? throw new MissingMethodException(type.FullName, name);
         }
