@@ -99,10 +99,9 @@ namespace IxraVex.MonoBehaviors
             // observed, so OnPhotonSerializeView carries position and facing.
             networkView.Synchronization = ViewSynchronization.UnreliableOnChange;
             networkView.ObservedComponents = new List<Component> { minion };
-            // Same radius as GhoulTerrain.BodyRadius. It starts as a disabled trigger, and the
-            // first live Update turns it on.
+            // It starts as a disabled trigger, and the first live Update turns it on.
             CircleCollider2D hurtbox = prefab.AddComponent<CircleCollider2D>();
-            hurtbox.radius = 0.46f;
+            hurtbox.radius = GhoulTerrain.BodyRadius;
             hurtbox.isTrigger = true;
             hurtbox.enabled = false;
             DamagableEvent damageReceiver = prefab.AddComponent<DamagableEvent>();
@@ -216,7 +215,7 @@ namespace IxraVex.MonoBehaviors
             body.currentHP = body.maxHP = (int)data[1];
             damage = (int)data[2];
             gameObject.layer = (int)data[3];
-            lifetime = data.Length > 4 ? (float)data[4] : 8f;
+            lifetime = data.Length > 4 ? (float)data[4] : SummonStats.BaseLifetime;
             kind = (SummonKind)(data.Length > 5 ? (int)data[5] : 0);
             body.dead = false;
             body.disabled = false;

@@ -161,10 +161,10 @@ namespace IxraVex.MonoBehaviors
 
             bool sandbox = ModdingUtils.AIMinion.AIMinionHandler.sandbox;
             Player spawned = spawnMinion(nextMinionId(), owner.playerID, owner.teamID, view.ControllerActorNr, sandbox,
-                (ModdingUtils.AIMinion.AIMinionHandler.AISkill)3,
-                (ModdingUtils.AIMinion.AIMinionHandler.AIAggression)0,
-                (ModdingUtils.AIMinion.AIMinionHandler.AI)0,
-                (ModdingUtils.AIMinion.AIMinionHandler.SpawnLocation)6,
+                ModdingUtils.AIMinion.AIMinionHandler.AISkill.Expert,
+                ModdingUtils.AIMinion.AIMinionHandler.AIAggression.None,
+                ModdingUtils.AIMinion.AIMinionHandler.AI.None,
+                ModdingUtils.AIMinion.AIMinionHandler.SpawnLocation.Center,
                 null);
 
             // The id is stored before resolving, so ResolveGuard can find the new minion through

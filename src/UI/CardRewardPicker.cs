@@ -20,10 +20,9 @@ namespace IxraVex.UI
         private const float CardHeight = 234f;
         private const float CardGap = 12f;
         /// <summary>
-        /// CardStep equals CardWidth plus CardGap (170 + 12), so each card starts 182 units after
-        /// the one before it.
+        /// Each card starts 182 units after the one before it.
         /// </summary>
-        private const float CardStep = 182f;
+        private const float CardStep = CardWidth + CardGap;
         private const float RowWidth = 1100f;
         private const float WheelSpeed = 58f;
 
