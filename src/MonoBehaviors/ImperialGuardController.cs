@@ -279,7 +279,7 @@ namespace IxraVex.MonoBehaviors
             HasGround(body, direction, 0.55f, 1.5f);
 
         private static bool WallAhead(Bounds body, float direction) =>
-            Physics2D.Raycast((Vector2)body.center, Vector2.right * direction,
+            Physics2D.Raycast(body.center, Vector2.right * direction,
                 body.extents.x + 0.45f, CourtMatch.TerrainMask).collider != null;
 
         /// <summary>
@@ -402,9 +402,9 @@ namespace IxraVex.MonoBehaviors
 
             if (host.GetComponent(AiBase) == null) host.AddComponent(AiBase);
             foreach (var type in DrivingModules)
-                if ((host.GetComponent(type) as Behaviour) is { } module) module.enabled = false;
+                if (host.GetComponent(type) is Behaviour module) module.enabled = false;
 
-            var path = (host.GetComponent(PathModule) as Behaviour);
+            var path = host.GetComponent(PathModule) as Behaviour;
             return path == null ? null : new ScannedGuardRoute(path);
         }
 

@@ -177,8 +177,8 @@ namespace IxraVex.MonoBehaviors
             if (sandbox)
             {
                 // In the sandbox, place the guard beside the owner on the open side and activate it at once.
-                float side = Physics2D.Linecast((Vector2)owner.transform.position,
-                    (Vector2)(owner.transform.position + new Vector3(1.5f, 0.5f)),
+                float side = Physics2D.Linecast(owner.transform.position,
+                    owner.transform.position + new Vector3(1.5f, 0.5f),
                     CourtMatch.TerrainMask).collider == null ? 1.5f : -1.5f;
                 spawned.transform.position = owner.transform.position +
                     new Vector3(side, 0.5f);

@@ -180,8 +180,7 @@ namespace IxraVex.UI
 
         internal void Update()
         {
-            Camera renderer = camera;
-            if (renderer == null) return;
+            if (camera == null) return;
             float now = Time.unscaledTime;
             bool active = false;
             foreach (Preview preview in previews.Values)
@@ -197,7 +196,7 @@ namespace IxraVex.UI
                 }
                 if (preview.Front != null)
                 {
-                    try { Capture(preview, renderer); }
+                    try { Capture(preview, camera); }
                     catch (System.Exception error)
                     {
                         Skip(preview, error);
